@@ -64,10 +64,10 @@ internal static class UpdateHandoff
                 // aborts, and no dialog is shown since the app never closed.
                 WriteMarker(marker + ".ready", Process.GetCurrentProcess().Id.ToString());
 
-                Stopwatch revokeWait = Stopwatch.StartNew();
+                Stopwatch proceedWait = Stopwatch.StartNew();
                 while (!File.Exists(marker + ".proceed"))
                 {
-                    if (revokeWait.Elapsed >= TimeSpan.FromSeconds(15))
+                    if (proceedWait.Elapsed >= TimeSpan.FromSeconds(15))
                     {
                         throw new TimeoutException("未收到应用退出确认。");
                     }
